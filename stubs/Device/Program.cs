@@ -2,7 +2,6 @@
 // connection after another, and answers a command of decimal digits, two hex checksum characters and '\r'
 // with the number in a frame FF FF 06, four 7-bit bytes high first, checksum. A bad checksum gets no answer.
 namespace CSharp_Telnet_Client {
-	using System;
 	using System.Globalization;
 	using System.IO;
 	using System.Net;
