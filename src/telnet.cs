@@ -114,14 +114,12 @@ namespace CSharp_Telnet_Client {
 		}
 
 		public void TX_output() {
-			byte[] recv = new byte[100 + 1];
-
 			// Pending input is drained before sending so that earlier bytes are not parsed as the
 			// reply to this command.
 			try {
 				Byte[] rx_tmp = new byte[50 * 10];
 				while (this.stream.DataAvailable) {
-					int size_loop = stream.Read(rx_tmp, 0, (50 * 10));
+					_ = stream.Read(rx_tmp, 0, rx_tmp.Length);
 				}
 			}
 			catch { }
