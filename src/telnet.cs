@@ -338,7 +338,7 @@ namespace CSharp_Telnet_Client {
 
 			try {
 				if (stream.DataAvailable) {
-					rx_len = stream.Read(rx_all, 0, (100 - 1));
+					rx_len = stream.Read(rx_all, 0, rx_all.Length - 1);
 				}
 			}
 			catch { }
