@@ -47,7 +47,7 @@ namespace CSharp_Telnet_Client {
 				if (ret < 0)
 					ret = 0;
 
-				System.Threading.Thread.Sleep(ret);
+				Thread.Sleep(ret);
 			}
 		}
 
@@ -169,12 +169,12 @@ namespace CSharp_Telnet_Client {
 
 				if (num >= 10) {
 					num = ((num - 10) & 0xf);
-					ret = System.Convert.ToByte(num);
+					ret = Convert.ToByte(num);
 					ret += 0x41;
 				}
 				else {
 					num = num & 0xf;
-					ret = System.Convert.ToByte(num);
+					ret = Convert.ToByte(num);
 					ret += 0x30;
 				}
 
@@ -186,7 +186,7 @@ namespace CSharp_Telnet_Client {
 			/// first, so these two characters add to ck_sum only after it has been read.
 			/// </summary>
 			public void write_ck_sum_2byte_Ascii() {
-				int ck_sum_int = System.Convert.ToInt32(ck_sum);
+				int ck_sum_int = Convert.ToInt32(ck_sum);
 				this.write(num_to_hex(ck_sum_int, 4));
 				this.write(num_to_hex(ck_sum_int, 0));
 			}
